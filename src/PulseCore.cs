@@ -84,8 +84,8 @@ public record Snapshot(DateTime Time, string Machine, string Mode, string Cpu, d
             Wmi(@"root\cimv2", "SELECT Name FROM Win32_VideoController").Select(v => v["Name"]?.ToString() ?? "").ToList(),
             NetworkInterface.GetAllNetworkInterfaces()
                 .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
-                .Select(n => (n.Name, n.GetIPStatistics().BytesReceived, n.GetIPStatistics().BytesSent)).ToList(),
-            Process.GetProcesses().Select(p => (p.ProcessName, p.WorkingSet64)).OrderByDescending(p => p.WorkingSet64).Take(10).ToList(),
+                .Select(n => { var io = n.GetIPStatistics(); return (n.Name, io.BytesReceived, io.BytesSent); }).ToList(),
+            Process.GetProcesses().Select(p => { using (p) return (p.ProcessName, p.WorkingSet64); }).OrderByDescending(p => p.WorkingSet64).Take(10).ToList(),
             // The thermal zones report tenths of a kelvin.
             Wmi(@"root\WMI", "SELECT InstanceName, CurrentTemperature FROM MSAcpi_ThermalZoneTemperature")
                 .Select(t => (t["InstanceName"]?.ToString() ?? "", Convert.ToDouble(t["CurrentTemperature"]) / 10 - 273.15)).ToList());
