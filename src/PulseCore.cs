@@ -58,8 +58,11 @@ public sealed class Settings
     /// <summary>The path of a file in the data folder, which is created when missing.</summary>
     public static string In(string name) => Path.Combine(Directory.CreateDirectory(Folder).FullName, name);
 
-    public static Settings Load() =>
-        File.Exists(In("settings.json")) ? JsonSerializer.Deserialize<Settings>(File.ReadAllText(In("settings.json"))) ?? new() : new();
+    public static Settings Load()
+    {
+        var file = In("settings.json");
+        return File.Exists(file) ? JsonSerializer.Deserialize<Settings>(File.ReadAllText(file)) ?? new() : new();
+    }
 
     public void Save() => File.WriteAllText(In("settings.json"), JsonSerializer.Serialize(this));
 }
@@ -126,11 +129,14 @@ public static class History
         File.AppendAllText(Settings.In("history.csv"), string.Create(CultureInfo.InvariantCulture, $"{s.Time:s},{s.CpuLoad:0.#},{s.MemoryUsed:0.#}\n"));
 
     /// <summary>The newest entries first.</summary>
-    public static List<(DateTime Time, double Cpu, double Memory)> Recent(int count) =>
-        !File.Exists(Settings.In("history.csv")) ? new() : File.ReadLines(Settings.In("history.csv")).Reverse().Take(count)
+    public static List<(DateTime Time, double Cpu, double Memory)> Recent(int count)
+    {
+        var file = Settings.In("history.csv");
+        return !File.Exists(file) ? new() : File.ReadLines(file).Reverse().Take(count)
             .Select(l => l.Split(','))
             .Select(f => (DateTime.Parse(f[0], CultureInfo.InvariantCulture), double.Parse(f[1], CultureInfo.InvariantCulture), double.Parse(f[2], CultureInfo.InvariantCulture)))
             .ToList();
+    }
 }
 
 /// <summary>Takes a snapshot each round and records it, while a full licence is active.</summary>
