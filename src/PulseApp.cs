@@ -63,9 +63,8 @@ public sealed class MainWindow : Window
         Nav("Licence", "\uE8D7", new LicencePage());
         Kit.Navigate = Go;
 
-        var logo = Logo();
         var brand = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(22, 22, 0, 22) };
-        brand.Children.Add(logo);
+        brand.Children.Add(Logo());
         var title = Kit.T("Pulse", 19, null, bold: true);
         title.Margin = new Thickness(11, 0, 0, 0); title.VerticalAlignment = VerticalAlignment.Center;
         brand.Children.Add(title);
